@@ -284,7 +284,7 @@ public sealed class LocalServer : IDisposable {
         if(!IsCurrent(active,revision)) throw new IOException("Связь изменилась. Завершение установки не подтверждено. Подключитесь и проверьте версию в обзоре.");
         // IOException and KeyNotFoundException while the device restarts only mean another round;
         // anything else ends the wait.
-        if(serial.ProbeConnection()==SerialTransport.ConnectionProbe.Ok){ try{
+        if(serial.ProbeConnection()==LinkProbe.Alive){ try{
           var info=ReadFirmwareIdentity(serial); last=IdentityVersion(info);
           // The device counts as rebooted when its uptime is more than three seconds below the
           // expected value: 1000 s before and 60 s elapsed expect about 1060, so 20 counts and

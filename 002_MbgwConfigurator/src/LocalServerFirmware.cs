@@ -55,8 +55,8 @@ namespace MbgwConfigurator
             while(uptimeSource.ElapsedMilliseconds<90000){
                 serverLifetime.Token.ThrowIfCancellationRequested();
                 if(!IsCurrent(active,revision))throw new System.IO.IOException("Связь изменилась. Завершение установки не подтверждено. Подключитесь и проверьте версию в обзоре.");
-                // Identity is read only when the probe reports NoMbgw.
-                if(serial.ProbeConnection()==SerialTransport.ChannelState.NoMbgw){
+                // Identity is read only when the probe reports a live link.
+                if(serial.ProbeConnection()==LinkProbe.Alive){
                     try{
                         var data=ReadFirmwareIdentity(serial);lastReadVersion=IdentityVersion(data);
                         object uptimeValue;
