@@ -1,0 +1,14 @@
+#!/usr/bin/env bash
+# Installs from Debian's packages what the builds, tests and runs need and the machine lacks.
+# A second run finds everything installed and returns at once.
+set -euo pipefail
+packages=(fonts-roboto-unhinted xvfb xauth gcc mono-devel libmono-system-windows-forms4.0-cil
+  libmono-system-web-extensions4.0-cil libgdiplus)
+missing=()
+for package in "${packages[@]}"; do
+  dpkg-query -W -f='${Status}' "$package" 2>/dev/null | grep -q "ok installed" || missing+=("$package")
+done
+if [ ${#missing[@]} -gt 0 ]; then
+  apt-get update -q
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -q "${missing[@]}"
+fi
