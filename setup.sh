@@ -2,7 +2,7 @@
 # Installs from Debian's packages what the builds, tests and runs need and the machine lacks.
 # A second run finds everything installed and returns at once.
 set -euo pipefail
-packages=(fonts-roboto-unhinted xvfb xauth gcc mono-devel libmono-system-windows-forms4.0-cil
+packages=(fonts-roboto-unhinted xvfb xauth gcc xdg-utils mono-devel libmono-system-windows-forms4.0-cil
   libmono-system-web-extensions4.0-cil libgdiplus)
 missing=()
 for package in "${packages[@]}"; do
