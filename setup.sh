@@ -12,3 +12,5 @@ if [ ${#missing[@]} -gt 0 ]; then
   apt-get update -q
   DEBIAN_FRONTEND=noninteractive apt-get install -y -q "${missing[@]}"
 fi
+# The native stand-ins that the Windows edition needs under Mono.
+bash "$(dirname "$0")/stubs/native/build.sh"
