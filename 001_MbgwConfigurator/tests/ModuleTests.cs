@@ -114,7 +114,12 @@ public class ModuleTests
         Assert.Equal(HttpStatusCode.Accepted, started.Code);
         var phases = new HashSet<string>();
         var last = await Until(async () => (await http.Get("/api/desktop/firmware")).Json,
-            state => phases.Add(state.GetProperty("phase").GetString()!) && false || state.GetProperty("phase").GetString() is "complete" or "error");
+            state =>
+            {
+                var phase = state.GetProperty("phase").GetString()!;
+                phases.Add(phase);
+                return phase is "complete" or "error";
+            });
         Assert.Equal("complete", last.GetProperty("phase").GetString());
         Assert.Contains("2.1.26.12", last.GetProperty("message").GetString());
         Assert.Contains("restarting", phases);
