@@ -72,7 +72,7 @@ internal sealed class Module(int type, bool locked)
     private byte[] request = [];
     private byte[]? response;
     private byte[]? image;
-    private int capacity => type == 1715 ? 768 * 1024 : 256 * 1024;
+    private int Capacity => type == 1715 ? 768 * 1024 : 256 * 1024;
 
     public byte[]? Handle(Frame frame)
     {
@@ -118,7 +118,7 @@ internal sealed class Module(int type, bool locked)
             case 7:
                 var info = new byte[8];
                 info[0] = 1; info[1] = (byte)(image != null ? 1 : 0);
-                Protocol.Put16(info, 2, 160); BitConverter.GetBytes((uint)capacity).CopyTo(info, 4);
+                Protocol.Put16(info, 2, 160); BitConverter.GetBytes((uint)Capacity).CopyTo(info, 4);
                 return info;
             case 12: case 11:
                 image = null;
@@ -126,7 +126,7 @@ internal sealed class Module(int type, bool locked)
             case 8:
                 if (data.Length != 32) throw new ModuleError(5);
                 var declared = BitConverter.ToUInt32(data, 0);
-                if (declared < 32 || declared > capacity) throw new ModuleError(5);
+                if (declared < 32 || declared > Capacity) throw new ModuleError(5);
                 image = new byte[declared]; data.CopyTo(image, 0); verified = null;
                 return [];
             case 9:
