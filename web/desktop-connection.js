@@ -2,7 +2,7 @@
 // и версии настроек для каждого запроса /api/, повторное чтение /api/desktop после смены
 // подключения и показ сообщений об ошибках.
 (function () {
-  var state = { connection: null, config: null, desktop: null };
+  var state = { connection: null, config: null };
 
   function token() { return sessionStorage.getItem('mbgw-token') || ''; }
 
@@ -12,7 +12,6 @@
     if (!response.ok) throw new Error(data.message || 'Откройте настройки кнопкой в приложении.');
     state.connection = data.revision;
     state.config = String(data.config_revision);
-    state.desktop = data;
     return data;
   }
 
@@ -46,5 +45,5 @@
     element.className = error ? 'message error' : 'message';
   }
 
-  window.mbgw = { api: api, desktop: desktop, show: show, state: state };
+  window.mbgw = { api: api, desktop: desktop, show: show };
 })();

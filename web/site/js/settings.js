@@ -38,7 +38,6 @@ document.addEventListener('DOMContentLoaded', function () {
     if (!requests.length) { mbgw.show('Изменений нет.'); return; }
     try {
       var result = await mbgw.api('POST', '/api/desktop/config', { revision: revision, requests: requests });
-      mbgw.show('Настройки сохранены (разделов: ' + requests.length + ').');
       await load();
       mbgw.show('Настройки сохранены (разделов: ' + requests.length + ', версия ' + result.revision + ').');
     } catch (error) { mbgw.show(error.message, true); }
