@@ -109,7 +109,10 @@ internal static class LinuxPorts
             if (stableById.TryGetValue(path, out string? stable)) { usbId = "usb:" + stable; description = stable.Replace('_', ' '); }
             else try
                 {
-                    FileSystemInfo? current = new DirectoryInfo(sysDevice).ResolveLinkTarget(true);
+                    // The class entry is resolved first: the device link's relative target
+                    // counts from the real device folder, not from the linked class path.
+                    string entry = new DirectoryInfo(Path.Combine(sys, simple)).ResolveLinkTarget(true)?.FullName ?? Path.Combine(sys, simple);
+                    FileSystemInfo? current = new DirectoryInfo(Path.Combine(entry, "device")).ResolveLinkTarget(true);
                     // Walks upward while still under /sys/. Each level with a product file
                     // overwrites the description. The first level that has both idVendor and
                     // idProduct ends the walk, so the id looks like usb:1234:5678:XYZ.

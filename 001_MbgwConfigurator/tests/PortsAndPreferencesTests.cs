@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Xunit;
 
 namespace MbgwConfigurator.Tests;
@@ -40,6 +41,33 @@ public class PortsAndPreferencesTests : IDisposable
         Assert.Equal("USB — последовательный адаптер", ports[2].Description);
         Assert.Equal(Path.Combine(dev, "ttyUSB1") + " — USB — последовательный адаптер", ports[2].ToString());
         Assert.Empty(LinuxPorts.Discover(Path.Combine(root, "missing"), sys));
+    }
+
+    [Fact]
+    public void DiscoverReadsAnAdapterWithoutByIdThroughRelativeSysfsLinks()
+    {
+        // The walk reads only under /sys/, so the kernel's layout is laid out on a tmpfs there: the
+        // class entry and its device entry are both relative links.
+        const string mount = "/sys/fs/bpf";
+        Process.Start("mount", ["-t", "tmpfs", "mbgw-test", mount])!.WaitForExit();
+        try
+        {
+            string usb = Path.Combine(mount, "devices", "usb1", "1-1"), tty = Path.Combine(usb, "1-1:1.0", "ttyUSB0", "tty", "ttyUSB0");
+            Directory.CreateDirectory(tty);
+            Directory.CreateSymbolicLink(Path.Combine(tty, "device"), "../../../ttyUSB0");
+            File.WriteAllText(Path.Combine(usb, "idVendor"), "0403\n");
+            File.WriteAllText(Path.Combine(usb, "idProduct"), "6001\n");
+            File.WriteAllText(Path.Combine(usb, "serial"), "A10K\n");
+            File.WriteAllText(Path.Combine(usb, "product"), "FT232R USB UART\n");
+            string sys = Directory.CreateDirectory(Path.Combine(mount, "class", "tty")).FullName, dev = Path.Combine(root, "dev");
+            Directory.CreateSymbolicLink(Path.Combine(sys, "ttyUSB0"), "../../devices/usb1/1-1/1-1:1.0/ttyUSB0/tty/ttyUSB0");
+            Touch(Path.Combine(dev, "ttyUSB0"));
+
+            var port = Assert.Single(LinuxPorts.Discover(dev, sys));
+            Assert.Equal("usb:0403:6001:A10K", port.DeviceId);
+            Assert.Equal("FT232R USB UART", port.Description);
+        }
+        finally { Process.Start("umount", [mount])!.WaitForExit(); }
     }
 
     [Fact]
