@@ -102,7 +102,7 @@ internal static class LinuxPorts
             string sysDevice = Path.Combine(sys, simple, "device");
             // A ttyS node is kept only when sysfs shows a device behind it.
             if (simple.StartsWith("ttyS", StringComparison.Ordinal) && !Directory.Exists(sysDevice)) continue;
-            string description = IsSerialName(simple) ? "USB — последовательный адаптер" : "Последовательный порт";
+            string description = IsSerialName(simple) && !simple.StartsWith("rfcomm", StringComparison.Ordinal) ? "USB — последовательный адаптер" : "Последовательный порт";
             string usbId = "";
             // The by-id name wins over sysfs data: it becomes the id after a "usb:" prefix, and
             // with underscores turned into spaces it becomes the description.
