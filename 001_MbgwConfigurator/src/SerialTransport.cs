@@ -143,7 +143,7 @@ public sealed class SerialTransport : IDeviceTransport
             }
         }
         // After every attempt times out, later Exchange calls fail at once until PrepareRequest,
-        // ProbeConnection or Reboot clears this flag.
+        // ProbeConnection, Reboot or UploadFirmware's abort clears this flag.
         unavailable = true;
         throw new TimeoutException("Модуль не отвечает.\nПроверьте питание и RS-485.\n\nMBGW15: COM1, SW2 — от ON.\nBCMBUS: X16\u00A0=\u00A00, X1\u00A0=\u00A00.");
     }
@@ -268,9 +268,10 @@ public sealed class SerialTransport : IDeviceTransport
         }
         catch (Exception ex)
         {
-            // An opened but uncommitted session is aborted with command 11; its own errors are
-            // swallowed so the original exception propagates.
-            if (session != 0 && !committed) { try { Exchange(11, session, 0, Empty, 3000, 1); } catch { } }
+            // An opened but uncommitted session is aborted with command 11, even after a timeout
+            // marked the link unavailable; its own errors are swallowed so the original exception
+            // propagates.
+            if (session != 0 && !committed) { unavailable = false; try { Exchange(11, session, 0, Empty, 3000, 1); } catch { } }
             if (ex is TimeoutException)
             {
                 // Stages 7 and 12 both fall to the default readiness wording.
