@@ -121,7 +121,7 @@ namespace MbgwConfigurator {
                 }
             }
             // Silence through every attempt blocks later Exchange calls until ProbeConnection,
-            // Reboot or UploadFirmware's restart clears the flag.
+            // Reboot or UploadFirmware's restart or abort clears the flag.
             unavailable = true;
             throw new TimeoutException("Модуль не отвечает.\nПроверьте питание и RS-485.\n\nMBGW15: COM1, SW2 — от ON.\nBCMBUS: X16\u00A0=\u00A00, X1\u00A0=\u00A00.");
         }
@@ -219,9 +219,9 @@ namespace MbgwConfigurator {
                     unavailable = false; restarting = true; restartTimer.Restart();
                 } catch (Exception ex) {
                     // If a session was opened but not verified, command 11 is sent once under its
-                    // transaction, and its errors are dropped so the caller sees the original
-                    // exception.
-                    if (tx != 0 && !complete) { try { Exchange(11, tx, 0, Empty, 3000, 1); } catch { } }
+                    // transaction, even after a timeout marked the link unavailable, and its
+                    // errors are dropped so the caller sees the original exception.
+                    if (tx != 0 && !complete) { unavailable = false; try { Exchange(11, tx, 0, Empty, 3000, 1); } catch { } }
                     if (ex is TimeoutException) {
                         var step = uploadStep == 10 ? "проверки образа" : uploadStep == 9 ? "передачи файла" : uploadStep == 8 ? "подготовки памяти" : "проверки готовности";
                         throw new TimeoutException("Модуль не ответил на этапе " + step + ". Обновление не подтверждено. Проверьте состояние модуля и подключитесь заново.", ex);
