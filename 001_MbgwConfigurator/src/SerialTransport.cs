@@ -32,7 +32,7 @@ public sealed class SerialTransport : IDeviceTransport
     /// The request and response limits are defaults that ValidateHello narrows to the module's
     /// reported buffer sizes.
     /// </summary>
-    private int disposed, requestLimit = 32768, responseLimit = 65534;
+    private int disposed, requestLimit = Protocol.RequestMax, responseLimit = 65534;
     private bool unavailable, restarting;
     /// <summary>
     /// Stopwatch timestamps, accessed through Interlocked because ProbeConnection reads them
@@ -301,7 +301,7 @@ public sealed class SerialTransport : IDeviceTransport
             (DeviceType != 0 && DeviceType != deviceType) ||
             (ExpectedDeviceType != 0 && ExpectedDeviceType != deviceType))
             throw new IOException("Подключено другое устройство. Выберите вкладку MBGW15 или BCMBUS и повторите подключение.");
-        DeviceType = deviceType; requestLimit = Math.Min(32768, maxRx); responseLimit = Math.Min(65534, maxTx);
+        DeviceType = deviceType; requestLimit = Math.Min(Protocol.RequestMax, maxRx); responseLimit = Math.Min(65534, maxTx);
     }
     /// <summary>
     /// Never blocks. When the gate is busy, it reports Lost only for a GET that is not in the
@@ -363,7 +363,7 @@ public sealed class SerialTransport : IDeviceTransport
             {
                 // Pieces use the byte offset as the frame offset; a 500-byte request goes as 192,
                 // 192 and 116.
-                var count = Math.Min(192, bytes.Length - offset);
+                var count = Math.Min(Protocol.Chunk, bytes.Length - offset);
                 var chunk = new byte[count]; Array.Copy(bytes, offset, chunk, 0, count);
                 Exchange(3, tx, (ushort)offset, chunk); offset += count;
             }
@@ -376,7 +376,7 @@ public sealed class SerialTransport : IDeviceTransport
             {
                 var chunk = Exchange(5, tx, (ushort)result.Length, Empty);
                 // Each piece must be exactly min(192, remaining) bytes.
-                if (chunk.Length != Math.Min(192, total - (int)result.Length)) throw new IOException("Неполный ответ модуля");
+                if (chunk.Length != Math.Min(Protocol.Chunk, total - (int)result.Length)) throw new IOException("Неполный ответ модуля");
                 result.Write(chunk, 0, chunk.Length);
             }
             // Strict decoding throws on invalid UTF-8 instead of substituting characters.

@@ -247,7 +247,7 @@ namespace MbgwConfigurator
                 string path=(string)pathValue;if(!seen.Add(path))return Failure(400,"Раздел настроек указан повторно.");
                 // The 32768-byte limit applies to the method, path and serialized body joined with
                 // newlines, not to the body alone.
-                string json=Json().Serialize(data);if(Utf8.GetByteCount("POST\n"+path+"\n"+json)>32768)return Failure(400,"Раздел превышает допустимый размер 32 КБ.");
+                string json=Json().Serialize(data);if(Utf8.GetByteCount("POST\n"+path+"\n"+json)>Protocol.RequestMax)return Failure(400,"Раздел превышает допустимый размер 32 КБ.");
                 ValidateSettings(path,(Dictionary<string,object>)data);
                 planned.Add(new PlannedWrite{Path=path,Body=json});
                 // Seventeen is one entry for each path that ConfigPath accepts; duplicates were
