@@ -282,17 +282,17 @@ namespace MbgwConfigurator
                 if(error is OperationCanceledException)throw;
                 return new ApiResult(502,new{status="error",message="Сохранение во Flash не подтверждено. "+error.Message+" Часть параметров могла измениться в рабочей памяти. Чтобы вернуть сохранённые настройки, перезагрузите модуль без сохранения. После восстановления связи загрузите данные заново.",accepted_sections=applied,save_confirmed=false});
             }
-            object fingerprint=null;
+            object snapshot=null;
             // The snapshot taken after the save restores the fingerprint. If it fails for any
             // reason other than cancellation, snapshot stays null and configFingerprint stays
             // cleared, so the next write needs a reload.
-            try{fingerprint=Snapshot(active,revision);}
+            try{snapshot=Snapshot(active,revision);}
             catch(Exception verificationError){if(verificationError is OperationCanceledException)throw;}
             int newRevision;
             // Because the fingerprint was cleared, Snapshot records without raising the revision,
             // so this is the value InvalidateConfiguration set.
             lock(transportSync)newRevision=configRevision;
-            return new ApiResult(200,new{status="ok",revision=newRevision,snapshot=fingerprint,demo=demo});
+            return new ApiResult(200,new{status="ok",revision=newRevision,snapshot=snapshot,demo=demo});
         }
         /// <summary>
         /// Returns the named object section, or throws a 400 when it is missing or is not an
