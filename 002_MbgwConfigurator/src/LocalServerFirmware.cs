@@ -46,13 +46,13 @@ namespace MbgwConfigurator
         /// </summary>
         void WaitForFirmware(SerialTransport serial,IDeviceTransport active,int revision,byte[] image,string beforeVersion,double beforeUptime,Stopwatch elapsed){
             string expected=FirmwareVersion(image),lastReadVersion="";
-            var uptimeSource=Stopwatch.StartNew();
+            var wait=Stopwatch.StartNew();
             lock(firmwareSync){firmwarePhase="restarting";firmwareMessage="Модуль перезагружается. Не отключайте питание. Ожидаем версию "+expected+"…";}
             Thread.Sleep(3000);
             // Waits 3 s first, then checks every 1.5 s until 90 s have passed since this method
             // began. Server shutdown ends the wait through serverLifetime, and a connection change
             // ends it with an IOException.
-            while(uptimeSource.ElapsedMilliseconds<90000){
+            while(wait.ElapsedMilliseconds<90000){
                 serverLifetime.Token.ThrowIfCancellationRequested();
                 if(!IsCurrent(active,revision))throw new System.IO.IOException("Связь изменилась. Завершение установки не подтверждено. Подключитесь и проверьте версию в обзоре.");
                 // Identity is read only when the probe reports a live link.
@@ -86,7 +86,8 @@ namespace MbgwConfigurator
         /// Handles the cancel path, GET status or support probe, and POST to start an update.
         /// </summary>
         async Task<ApiResult> FirmwareApi(IDeviceTransport active,int revision,string method,string path,byte[] image){
-            if(active as SerialTransport==null)return Failure(400,"Обновление недоступно без реального модуля.");
+            var serial=active as SerialTransport;
+            if(serial==null)return Failure(400,"Обновление недоступно без реального модуля.");
             if(path.EndsWith("/cancel",StringComparison.Ordinal)){
                 if(method!="POST")return Failure(405,"Метод не поддерживается.");
                 // Cancellation works only while uploading for this revision. The reply is "ok"
@@ -104,7 +105,6 @@ namespace MbgwConfigurator
                 // reported instead of queuing a probe.
                 if(!deviceGate.Wait(0))return new ApiResult(200,new{status="ok",phase="waiting",progress=0,supported=false,message="Подключение к модулю…"});
                 try {
-                    var serial=(SerialTransport)active;
                     bool supported=await Task.Run(serial.FirmwareSupported).ConfigureAwait(false);
                     return new ApiResult(200,new{status="ok",phase="idle",progress=0,supported=supported,
                         message=supported?"":"Первое обновление для поддержки RS-485 выполните через Ethernet или программатор."});
@@ -116,7 +116,7 @@ namespace MbgwConfigurator
             if(method!="POST")return Failure(405,"Метод не поддерживается.");
             // The image is checked against the device type before the gate is taken, so a bad file
             // never blocks other requests.
-            try{SerialTransport.ValidateFirmware(image,((SerialTransport)active).DeviceType);}catch(Exception bad){return Failure(400,bad.Message);}
+            try{SerialTransport.ValidateFirmware(image,serial.DeviceType);}catch(Exception bad){return Failure(400,bad.Message);}
             // Waits up to 5 s for the gate; server shutdown cancels the wait with an exception.
             bool slotAcquired=await deviceGate.WaitAsync(5000,serverLifetime.Token).ConfigureAwait(false);
             if(!slotAcquired)return Failure(409,"Предыдущая операция ещё выполняется. Дождитесь её завершения.");
@@ -130,8 +130,7 @@ namespace MbgwConfigurator
             // The task is not awaited, so the request returns 202 at once and the task owns the
             // gate from this point.
             Task.Run(delegate {
-                var serial=(SerialTransport)active;
-                var elapsedBeforeAuthentication=new Stopwatch();
+                var elapsed=new Stopwatch();
                 try{
                     var beforeIdentity=ReadFirmwareIdentity(serial);
                     string beforeVersion=IdentityVersion(beforeIdentity);
@@ -141,7 +140,7 @@ namespace MbgwConfigurator
                     double beforeUptime=Convert.ToDouble(uptime);
                     // Starts after the uptime is read, so it measures all the time since that
                     // reading, as WaitForFirmware's restart test requires.
-                    elapsedBeforeAuthentication.Start();
+                    elapsed.Start();
                     serial.UploadFirmware(image,delegate(int percent,string message){
                         // Throws from inside the progress callback when the connection has
                         // changed.
@@ -151,7 +150,7 @@ namespace MbgwConfigurator
                         // more.
                         lock(firmwareSync){firmwarePercent=percent>=100?98:percent;firmwareMessage=message;firmwarePhase=percent>=100?"restarting":percent>=96?"verifying":"uploading";}
                     },cancel.Token);
-                    WaitForFirmware(serial,active,revision,image,beforeVersion,beforeUptime,elapsedBeforeAuthentication);
+                    WaitForFirmware(serial,active,revision,image,beforeVersion,beforeUptime,elapsed);
                 }catch(Exception error){
                     // Any failure moves the job to "error"; cancellation gets its own message.
                     lock(firmwareSync){firmwarePhase="error";firmwareMessage=error is OperationCanceledException?"Передача отменена. Повторите обновление с начала.":error.Message;}
