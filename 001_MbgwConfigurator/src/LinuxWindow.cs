@@ -136,8 +136,8 @@ internal sealed class LinuxWindow : Window
                 HorizontalAlignment = HorizontalAlignment.Left,
                 VerticalAlignment = VerticalAlignment.Center
             });
-        var product2 = new StackPanel { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Right };
-        product2.Children.Add(product);
+        var productInfo = new StackPanel { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Right };
+        productInfo.Children.Add(product);
         // Hides the hint through Opacity rather than IsVisible, so its grid row keeps its height
         // and the diagram does not jump when the model changes.
         models.SelectionChanged += (_, _) =>
@@ -152,9 +152,9 @@ internal sealed class LinuxWindow : Window
         // which would fail window construction.
         var version = typeof(LinuxProgram).Assembly.GetCustomAttributes(typeof(AssemblyInformationalVersionAttribute), false)
             .Cast<AssemblyInformationalVersionAttribute>().Single().InformationalVersion;
-        product2.Children.Add(new TextBlock { Text = "Версия " + version + " · Linux", FontSize = 14, Foreground = Brush("#DCE3E0"), HorizontalAlignment = HorizontalAlignment.Right });
-        Grid.SetColumn(product2, 1);
-        header.Children.Add(product2);
+        productInfo.Children.Add(new TextBlock { Text = "Версия " + version + " · Linux", FontSize = 14, Foreground = Brush("#DCE3E0"), HorizontalAlignment = HorizontalAlignment.Right });
+        Grid.SetColumn(productInfo, 1);
+        header.Children.Add(productInfo);
         root.Children.Add(new Border { Background = Ink, Child = header });
 
         var content = new Grid { ColumnDefinitions = new ColumnDefinitions("1.25*,*"), Margin = new Thickness(28, 20) };

@@ -103,7 +103,7 @@ public sealed class LocalServer : IDisposable {
       // Every file entry of the embedded web.zip is copied into memory under "/" plus its path
       // with backslashes made forward slashes; directory entries are skipped and a repeated name
       // keeps the last copy.
-      using(Stream stream=Assembly.GetExecutingAssembly().GetManifestResourceStream("web.zip")){ if(stream==null) throw new IOException("В приложении отсутствуют страницы настроек"); using(var archive=new ZipArchive(stream, ZipArchiveMode.Read)) foreach(var entry in archive.Entries){ if(entry.FullName.EndsWith("/")) continue; using(Stream work=entry.Open()) using(var memory=new MemoryStream()){ work.CopyTo(memory); files["/"+entry.FullName.Replace('\\','/')]=memory.ToArray(); } } }
+      using(Stream stream=Assembly.GetExecutingAssembly().GetManifestResourceStream("web.zip")){ if(stream==null) throw new IOException("В приложении отсутствуют страницы настроек"); using(var archive=new ZipArchive(stream, ZipArchiveMode.Read)) foreach(var entry in archive.Entries){ if(entry.FullName.EndsWith("/")) continue; using(Stream input=entry.Open()) using(var memory=new MemoryStream()){ input.CopyTo(memory); files["/"+entry.FullName.Replace('\\','/')]=memory.ToArray(); } } }
       // The embedded desktop-connection.js is served as "/local-service.js", and
       // desktop-session.js keeps its own name.
       foreach(string name in new[]{"desktop-session.js","desktop-connection.js"}) using(Stream stream=Assembly.GetExecutingAssembly().GetManifestResourceStream(name)) using(var memory=new MemoryStream()){ stream.CopyTo(memory); files[name=="desktop-session.js"?"/desktop-session.js":"/local-service.js"]=memory.ToArray(); }
