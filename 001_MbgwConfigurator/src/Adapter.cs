@@ -9,8 +9,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Ports;
-using System.Net.Sockets;
 using System.Text;
 using System.Web.Script.Serialization;
 

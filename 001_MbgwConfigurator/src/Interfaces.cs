@@ -3,8 +3,6 @@
  * response text, and four link-probe states.
  */
 using System;
-using System.IO.Ports;
-using System.Net.Sockets;
 
 namespace MbgwConfigurator
 {

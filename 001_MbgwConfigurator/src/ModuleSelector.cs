@@ -3,10 +3,8 @@
  * SelectedIndex, which restyles both buttons and raises SelectionChanged. Its font and brushes
  * come from static members of LinuxWindow.
  */
-using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
 using Avalonia.Media;
 
