@@ -603,9 +603,9 @@ internal sealed class LinuxWindow : Window
         }
         cancellation?.Cancel();
         pendingTransport?.Dispose();
-        var item = active;
+        var transport = active;
         active = null;
-        item?.Dispose();
+        transport?.Dispose();
         demo?.Dispose();
         demo = null;
         // Keeps the server but detaches it from any device; during closing the Closing handler

@@ -213,14 +213,14 @@ public sealed class SerialTransport : IDeviceTransport
         try
         {
             PrepareRequest("POST"); cancel.ThrowIfCancellationRequested();
-            var version = Exchange(7, Next(), 0, Empty);
+            var info = Exchange(7, Next(), 0, Empty);
             // The capacity at offset 4 must hold the whole image.
-            if (version.Length != 8 || version[0] != 1 || Protocol.U16(version, 2) != 160 ||
-                BitConverter.ToUInt32(version, 4) < image.Length)
+            if (info.Length != 8 || info[0] != 1 || Protocol.U16(info, 2) != 160 ||
+                BitConverter.ToUInt32(info, 4) < image.Length)
                 throw new IOException("Установленная прошивка не поддерживает обновление через RS-485. Первое обновление выполните через Ethernet или программатор.");
             session = Next(); var metadata = image.AsSpan(0, 32).ToArray();
             // Bit 0 of byte 1 signals a session still open, which command 12 releases first.
-            if ((version[1] & 1) != 0)
+            if ((info[1] & 1) != 0)
             {
                 stage = 12; progress(0, "Освобождение предыдущей сессии…");
                 Exchange(12, session, 0, Empty, 3000, 2);
