@@ -166,7 +166,7 @@ namespace MbgwConfigurator
             lock(connectionSync){cancellation=attempt;attempt=null;pendingTransport=pending;pending=null;}
             if(cancellation!=null)cancellation.Cancel();
             if(pendingTransport!=null)pendingTransport.Dispose();
-            var item=active;active=null;if(item!=null)item.Dispose();
+            var transport=active;active=null;if(transport!=null)transport.Dispose();
             // Keeps the server but detaches it; while closing, FormClosing disposes it instead.
             if(!closing&&server!=null)server.SetTransport(null,"");
             busy=false;
